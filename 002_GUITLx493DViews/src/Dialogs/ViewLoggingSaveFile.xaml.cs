@@ -60,7 +60,7 @@ namespace GUI_TLx493D.Views.Dialogs
                 try
                 {
                     // filter comment
-                    _logging_data.comment = tbox_comment.Text.Replace(';', '.');
+                    _logging_data.set_comment(tbox_comment.Text.Replace(';', '.'));
                     // save file
                     _logging_data.save_to_file(dialog.FileName);
                     // close window

@@ -66,7 +66,7 @@ namespace RALVEREL.Flasher
             var actual_fw = r.Item2;
 
             var is_required = true;
-            if (res == SensorResultType.PASS)
+            if (res == SensorResultType.OK)
             {
                 Log.info(String.Format("[FlasherSegger] Actual FW: {0}", actual_fw));
 
@@ -197,7 +197,7 @@ namespace RALVEREL.Flasher
                     var r = PSB.be_get_firmware();
                     SensorResultType res = r.Item1;
                     VersionSoftware ver = r.Item2;
-                    if (res == SensorResultType.PASS)
+                    if (res == SensorResultType.OK)
                     {
                         // only case when result is OK,,,
 

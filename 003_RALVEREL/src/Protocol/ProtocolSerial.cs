@@ -46,7 +46,7 @@ namespace RALVEREL.Protocol
             if (_port.Read(out b) != 1)
             {
                 ErrorReadHeader += 1;
-                return ResultRead.B_READ;
+                return ResultRead.NONE;
             }
             byte checksum = b;
 
@@ -63,19 +63,19 @@ namespace RALVEREL.Protocol
                 if (!(e_header == h))
                 {
                     ErrorBadHeader += 1;
-                    return ResultRead.B_READ;
+                    return ResultRead.NONE;
                 }
             }
             if (_packet_engine.packet_is_reading(b))
             {
-                isReading = ResultRead.IS_READING;
+                isReading = ResultRead.READING;
                 packet = packet_reading;
                 packet.PayloadSize = _packet_engine.packet_reading_payload_size(b);
 
             }
             else
             {
-                isReading = ResultRead.OK;
+                isReading = ResultRead.REPLY;
                 packet = packet_reply;
 
                 // read payload size
@@ -83,7 +83,7 @@ namespace RALVEREL.Protocol
                 if (2 != pr_check)
                 {
                     ErrorReadPayloadSize += 1;
-                    return ResultRead.B_READ;
+                    return ResultRead.NONE;
                 }
                 packet.PayloadSize = (int)((buff_read[1] << 8) | buff_read[0]);
                 checksum += buff_read[0];
@@ -98,14 +98,14 @@ namespace RALVEREL.Protocol
             if (packet.PayloadSize < 0 || ((ulong)(packet.PayloadSize)) > packet.PayloadCapacity)
             {
                 ErrorBadPayloadSize += 1;
-                return ResultRead.B_READ;
+                return ResultRead.NONE;
             }
 
             pr_check = _port.Read(packet.PayloadAsByteArray, packet.PayloadSize);
             if (packet.PayloadSize != pr_check)
             {
                 ErrorReadPayload += 1;
-                return ResultRead.B_READ; // failed to read the full payload
+                return ResultRead.NONE; // failed to read the full payload
             }
             for (int i = 0; i < packet.PayloadSize; i++)
             {
@@ -125,7 +125,7 @@ namespace RALVEREL.Protocol
                 ErrorChecksum += 1;
             }
 
-            return ResultRead.B_READ;
+            return ResultRead.NONE;
         }
 
         /// <summary>

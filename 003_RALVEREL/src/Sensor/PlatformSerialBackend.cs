@@ -64,7 +64,7 @@ namespace RALVEREL.Sensor
         {
             SensorResultType res = write(new Packet(0) { Header = CMD_GET_FW_VERSION });
             VersionSoftware version = new VersionSoftware();
-            if (res == SensorResultType.PASS)
+            if (res == SensorResultType.OK)
             {
                 version.major = packet_reply.PayloadAsByteArray[0];
                 version.minor = packet_reply.PayloadAsByteArray[1];
@@ -205,7 +205,7 @@ namespace RALVEREL.Sensor
                         if (first_match)
                         {
                             ps.BaudRate = baud;
-                            if (be_baudrate_handshake() == SensorResultType.PASS)
+                            if (be_baudrate_handshake() == SensorResultType.OK)
                             {
                                 Log.verb(String.Format("[PlatformBackend] Matched baudrate -> {0}", baud));
                                 first_match = false;
@@ -267,14 +267,14 @@ namespace RALVEREL.Sensor
         public override void Cleanup(IOPipeline IOPipeline)
         {
             int default_baud = PortSerial.SUPPORTED_BAUDRATE[0];
-            if (be_set_baudrate(default_baud) == SensorResultType.PASS)
+            if (be_set_baudrate(default_baud) == SensorResultType.OK)
             {
                 PortSerial ps = (PortSerial)IOPipeline.Port;
                 ps.BaudRate = default_baud;
                 Thread.Sleep(10);
                 // The set command gets no reply, so a handshake at the new rate is the only
                 // confirmation.
-                if (be_baudrate_handshake() == SensorResultType.PASS)
+                if (be_baudrate_handshake() == SensorResultType.OK)
                 {
                     Log.verb(String.Format("[PlatformBackend] Set baudrate -> {0}", PortSerial.SUPPORTED_BAUDRATE[0]));
                     return;

@@ -59,6 +59,11 @@ namespace RALVEREL.DataStructs
             return foo(result);
         }
 
+        public static void Fire(this System.ComponentModel.PropertyChangedEventHandler handler, object sender, string name)
+        {
+            handler(sender, new System.ComponentModel.PropertyChangedEventArgs(name));
+        }
+
 
     }
 }

@@ -571,7 +571,7 @@ namespace RALVEREL.Sensor
         {
             if (!in_GROUP_WU)
             {
-                return SensorResultType.INVALID_SENSOR;
+                return SensorResultType.BAD_COMMAND;
             }
 
             var result = be_set_WU_DISABLE();
@@ -593,7 +593,7 @@ namespace RALVEREL.Sensor
             // being sent.
             if (!in_GROUP_coef_TLE_A2B6)
             {
-                return SensorResultType.INVALID_SENSOR;
+                return SensorResultType.BAD_COMMAND;
             }
 
             var result = be_low_power_frequency_set(freq);
@@ -608,7 +608,7 @@ namespace RALVEREL.Sensor
         {
             if (!in_GROUP_WU)
             {
-                return SensorResultType.INVALID_SENSOR;
+                return SensorResultType.BAD_COMMAND;
             }
 
             var result = be_set_WU_ENABLE(config);
@@ -645,7 +645,7 @@ namespace RALVEREL.Sensor
                 }
                 return result;
             }
-            return SensorResultType.INVALID_SENSOR;
+            return SensorResultType.BAD_COMMAND;
         }
 
         public SensorResultType set_X4()
@@ -660,7 +660,7 @@ namespace RALVEREL.Sensor
                 }
                 return result;
             }
-            return SensorResultType.INVALID_SENSOR;
+            return SensorResultType.BAD_COMMAND;
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace RALVEREL.Sensor
                     request.Header = CMD_SET_ULTRA_LOW_POWER_MODE;
                     break;
                 default:
-                    return SensorResultType.INVALID_SENSOR;
+                    return SensorResultType.BAD_COMMAND;
             }
             return write(request);
         }
@@ -166,7 +166,7 @@ namespace RALVEREL.Sensor
                 ReplyResult reply_result = (ReplyResult)BitConverter.ToInt32(packet_reply.PayloadAsByteArray, 0);
                 if (reply_result != ReplyResult.OK)
                 {
-                    result = SensorResultType.INVALID_REPLY;
+                    result = SensorResultType.BAD_REPLY;
                 }
             }
 
@@ -216,7 +216,7 @@ namespace RALVEREL.Sensor
             if (reply_result != (int)ReplyResult.OK)
             {
                 Misc.Log.error($"[{nameof(TLx493DBackend)}][{method}] " + $"Result={string_from_TLx_result(reply_result)}({reply_result})");
-                return SensorResultType.INVALID_REPLY;
+                return SensorResultType.BAD_REPLY;
             }
             return SensorResultType.OK;
         }

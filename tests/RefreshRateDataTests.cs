@@ -1,0 +1,18 @@
+using RALVEREL.Misc;
+using Xunit;
+
+namespace RALVEREL.Tests
+{
+    public class RefreshRateDataTests
+    {
+        [Fact]
+        public void FirstReadUpdatesThenThrottlesUntilTheIntervalPasses()
+        {
+            var rrate = new RefreshRateData(rate_in_hz: 20.0);
+            Assert.True(rrate.update);
+            Assert.False(rrate.update);
+            System.Threading.Thread.Sleep(60);
+            Assert.True(rrate.update);
+        }
+    }
+}
