@@ -115,7 +115,7 @@ namespace GUI_TLx493D.Views
             this.lb_name_sensor.Content =  sensor.ToString();
             this.lb_name_dev.Content = port.ToString();
 
-            this.grid_low_pow_freq.Visibility = (sensor.in_GROUP_coef_TLE_A2B6 && sensor.mode == Sensor.TLx493D.Mode.FAST) ? Visibility.Visible : Visibility.Collapsed;
+            this.grid_low_pow_freq.Visibility = (sensor.in_GROUP_coef_TLE_A2B6 && sensor.mode == Sensor.TLx493D.Mode.LOW_POWER) ? Visibility.Visible : Visibility.Collapsed;
             this.grid_high_sense.Visibility = sensor.in_GROUP_X2 ? Visibility.Visible : Visibility.Collapsed;
             this.grid_high_sense_x4.Visibility = sensor.in_GROUP_X4 ? Visibility.Visible : Visibility.Collapsed;
             this.grid_WU.Visibility = sensor.in_GROUP_WU ? Visibility.Visible : Visibility.Collapsed;
@@ -127,7 +127,7 @@ namespace GUI_TLx493D.Views
 
             if (sensor.in_GROUP_coef_TLE_A2B6)
             {
-                if(sensor.type == Sensor.TLx493D.SensorType.TLE)
+                if(sensor.type == Sensor.TLx493D.SensorType.TLE_A2B6)
                 {
                     cbox_low_power_freq.Items.Add("fast");
                     cbox_low_power_freq.Items.Add("slow");
@@ -243,14 +243,14 @@ namespace GUI_TLx493D.Views
             // With 0 digits Math.Round yields whole hertz, so 0.4 Hz and 0.05 Hz need 1 and 2
             // digits or they would show as 0.
             int dig_after_period = 0;
-            if(sensor.in_GROUP_LowPower_Freq && sensor.mode == Sensor.TLx493D.Mode.FAST)
+            if(sensor.in_GROUP_LowPower_Freq && sensor.mode == Sensor.TLx493D.Mode.LOW_POWER)
             {
                 //when measuring 0.05 Hz, we want to print 2 digits after decimal separator
-                if( sensor.low_power_frequency == Sensor.TLx493D.LowPowerFrequency.FREQ_0_Hz4)
+                if( sensor.low_power_frequency == Sensor.TLx493D.LowPowerFrequency.Freq04)
                 {
                     dig_after_period = 1;
                 }
-                else if( sensor.low_power_frequency == Sensor.TLx493D.LowPowerFrequency.FREQ_0_Hz05)
+                else if( sensor.low_power_frequency == Sensor.TLx493D.LowPowerFrequency.Freq005)
                 {
                     dig_after_period = 2;
                 }
@@ -361,7 +361,7 @@ namespace GUI_TLx493D.Views
 
                 this.grid_high_sense_x2.IsEnabled = !this.readout_on;
                 // X4 can only be changed while stopped, and never from range X1.
-                this.grid_high_sense_x4.IsEnabled = !this.readout_on && sensor.range != Sensor.TLx493D.Range.X1;
+                this.grid_high_sense_x4.IsEnabled = !this.readout_on && sensor.range != Sensor.TLx493D.Range.Full;
                 this.tbox_filter.IsEnabled = !this.readout_on;
 
 
@@ -390,7 +390,7 @@ namespace GUI_TLx493D.Views
         {
             this.sensor_power = ViewPowerHelp.current_uA_from_sensor_string(sensor);
 
-            grid_low_pow_freq.Visibility = (sensor.in_GROUP_LowPower_Freq && e.mode == Sensor.TLx493D.Mode.FAST) ? Visibility.Visible : Visibility.Collapsed;
+            grid_low_pow_freq.Visibility = (sensor.in_GROUP_LowPower_Freq && e.mode == Sensor.TLx493D.Mode.LOW_POWER) ? Visibility.Visible : Visibility.Collapsed;
         }
         #endregion
 
@@ -562,7 +562,7 @@ namespace GUI_TLx493D.Views
 
         private void btn_WU_Click(object sender, RoutedEventArgs e)
         {
-            if(sensor.mode == Sensor.TLx493D.Mode.MASTERCONTROLLED)
+            if(sensor.mode == Sensor.TLx493D.Mode.MCM)
             {
                 System.Windows.MessageBox.Show("The WakeUp feature can not be enable while in Master Control Mode.", "Failed to enable WakeUp", System.Windows.MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -707,37 +707,37 @@ namespace GUI_TLx493D.Views
             switch(to_be_parsed_freq)
             {
                 case "770":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_770_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq770;
                     break;
                 case "97":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_97_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq97;
                     break;
                 case "24":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_24_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq24;
                     break;
                 case "12":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_12_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq12;
                     break;
                 case "6":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_6_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq6;
                     break;
                 case "3":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_3_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq3;
                     break;
                 case "0.4":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_0_Hz4;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq04;
                     break;
                 case "0.05":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_0_Hz05;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq005;
                     break;
                 case "fast":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_FAST;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FreqA2B6_fast;
                     break;
                 case "slow":
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_SLOW;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FreqA2B6_slow;
                     break;
                 default:
-                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.FREQ_770_Hz;
+                    sensor_freq = Sensor.TLx493D.LowPowerFrequency.Freq770;
                     break;
             }
 

@@ -41,7 +41,7 @@ namespace GUI_TLx493D.Views.Dialogs
 
             // These are the same figures as I_DD_fm, which the view labels as fast-mode current in
             // mA.
-            var I_DD = TLx493D.SensorType.TYPE_B == sensor.type ? 3.7 : 3.4;
+            var I_DD = TLx493D.SensorType.TLV_A1B6 == sensor.type ? 3.7 : 3.4;
             var t_ADC = sensor.ADC_time_us;
             var frequency = sensor.frequency;
             // mA × µs × Hz gives nA, hence the division by 1000 for µA. For example, 3.7 × 100 µs
@@ -80,7 +80,7 @@ namespace GUI_TLx493D.Views.Dialogs
         public void update_from_sensor(TLx493D sensor)
         {
             I_DD = ViewPowerHelp.current_uA_from_sensor_string(sensor);
-            I_DD_fm = sensor.type == TLx493D.SensorType.TYPE_B ? "3.7" : "3.4";
+            I_DD_fm = sensor.type == TLx493D.SensorType.TLV_A1B6 ? "3.7" : "3.4";
             frequency = String.Format("{0:0.00}", sensor.frequency);
             t_Bx = sensor.ADC_time_Bx_us.ToString();
             t_temp = sensor.ADC_time_Temperature_us.ToString();

@@ -87,7 +87,7 @@ namespace GUI_TLx493D.Views.Dialogs {
         public void update_from_sensor(TLx493D sensor) {
             TabSensor s;
             switch (sensor.type) {
-                case TLx493D.SensorType.TLV493D:
+                case TLx493D.SensorType.TLV_A1B6:
                     s = TabSensor.TLV;
                     TabModeTLV mode_tlv;
                     switch (sensor.mode) {
@@ -100,7 +100,7 @@ namespace GUI_TLx493D.Views.Dialogs {
                         case TLx493D.Mode.FAST:
                             mode_tlv = TabModeTLV.Fast;
                             break;
-                        case TLx493D.Mode.MASTER_CONTROLLED:
+                        case TLx493D.Mode.MCM:
                             mode_tlv = TabModeTLV.MCM;
                             break;
                         // An unrecognised mode falls back to the first TLV tab.
@@ -111,23 +111,23 @@ namespace GUI_TLx493D.Views.Dialogs {
                     select_tabs((int)s, (int)mode_tlv);
                     break;
 
-                case TLx493D.SensorType.TLE493D:
-                case TLx493D.SensorType.TLI493D:
-                case TLx493D.SensorType.TLE493D_INT:
+                case TLx493D.SensorType.TLE_A2B6:
+                case TLx493D.SensorType.TLI_W2BW:
+                case TLx493D.SensorType.TLE_W2B6:
                     s = TabSensor.TLE_TLI;
                     TabModeTLE_TLI mode_tle;
                     switch (sensor.mode) {
                         case TLx493D.Mode.LOW_POWER:
                             // Only plain TLE493D goes to the A2B6 tab; TLI493D and TLE493D_INT use
                             // the general low power tab.
-                            mode_tle = sensor.type == TLx493D.SensorType.TLE493D
+                            mode_tle = sensor.type == TLx493D.SensorType.TLE_A2B6
                                 ? TabModeTLE_TLI.LowPower_A2B6
                                 : TabModeTLE_TLI.LowPower;
                             break;
                         case TLx493D.Mode.FAST:
                             mode_tle = TabModeTLE_TLI.Fast;
                             break;
-                        case TLx493D.Mode.MASTER_CONTROLLED:
+                        case TLx493D.Mode.MCM:
                             mode_tle = TabModeTLE_TLI.MCM;
                             break;
                         default:
@@ -139,15 +139,15 @@ namespace GUI_TLx493D.Views.Dialogs {
                     // The range lines live on the Fast tab but are bolded in master controlled
                     // mode too.
                     if (sensor.mode == TLx493D.Mode.FAST ||
-                        sensor.mode == TLx493D.Mode.MASTER_CONTROLLED) {
+                        sensor.mode == TLx493D.Mode.MCM) {
                         switch (sensor.range) {
-                            case TLx493D.Range.FULL:
+                            case TLx493D.Range.Full:
                                 tb_tle_fast_full_xyzt.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.Range.SHORT:
+                            case TLx493D.Range.X2:
                                 tb_tle_fast_x2_xyzt.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.Range.EXTRA_SHORT:
+                            case TLx493D.Range.X4:
                                 tb_tle_fast_x4_xyzt.FontWeight = FontWeights.Bold;
                                 break;
                             default:
@@ -156,34 +156,34 @@ namespace GUI_TLx493D.Views.Dialogs {
                     }
                     else if (sensor.mode == TLx493D.Mode.LOW_POWER) {
                         switch (sensor.low_power_frequency) {
-                            case TLx493D.LowPowerFrequency.HZ_770:
+                            case TLx493D.LowPowerFrequency.Freq770:
                                 tbox_low_power_770.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_96:
+                            case TLx493D.LowPowerFrequency.Freq97:
                                 tbox_low_power_96.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_24:
+                            case TLx493D.LowPowerFrequency.Freq24:
                                 tbox_low_power_24.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_12:
+                            case TLx493D.LowPowerFrequency.Freq12:
                                 tbox_low_power_12.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_6:
+                            case TLx493D.LowPowerFrequency.Freq6:
                                 tbox_low_power_6.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_3:
+                            case TLx493D.LowPowerFrequency.Freq3:
                                 tbox_low_power_3.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_0_4:
+                            case TLx493D.LowPowerFrequency.Freq04:
                                 tbox_low_power_04.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.HZ_0_05:
+                            case TLx493D.LowPowerFrequency.Freq005:
                                 tbox_low_power_005.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.FAST:
+                            case TLx493D.LowPowerFrequency.FreqA2B6_fast:
                                 tbox_low_power_fast.FontWeight = FontWeights.Bold;
                                 break;
-                            case TLx493D.LowPowerFrequency.SLOW:
+                            case TLx493D.LowPowerFrequency.FreqA2B6_slow:
                                 tbox_low_power_slow.FontWeight = FontWeights.Bold;
                                 break;
                             default:

@@ -106,7 +106,7 @@ namespace GUI_TLx493D.Views.Dialogs.WakeUp
             this.series_values.Title = series_name + "[mT]";
             this.series_values.Stroke = series_color;
             this.group_box.Header = series_name;
-            tick_frequency = sensor.mode == TLx493D.Mode.Fast ? 16 : 2;
+            tick_frequency = sensor.mode == TLx493D.Mode.FAST ? 16 : 2;
             slider_low.TickFrequency = tick_frequency;
             slider_up.TickFrequency = tick_frequency;
         }

@@ -40,9 +40,9 @@ namespace GUI_TLx493D.Controls
             switch (mode)
             {
                 case TLx493D.Mode.MCM: return "Master Control Mode";
-                case TLx493D.Mode.ULowPower: return "Ultra Low Power Mode";
-                case TLx493D.Mode.LowPower: return "Low Power Mode";
-                case TLx493D.Mode.Fast: return "Fast Mode";
+                case TLx493D.Mode.ULTRA_LOW_POWER: return "Ultra Low Power Mode";
+                case TLx493D.Mode.LOW_POWER: return "Low Power Mode";
+                case TLx493D.Mode.FAST: return "Fast Mode";
                 default: return DependencyProperty.UnsetValue;
             }
         }
@@ -92,13 +92,13 @@ namespace GUI_TLx493D.Controls
 
                 this.cb_main.Items.Clear();
 
-                if (TLx493D.SensorType.TLv494 == _sensor.type)
+                if (TLx493D.SensorType.TLV_A1B6 == _sensor.type)
                 {
                     this.cb_main.IsEnabled = true;
                     this.cb_main.Items.Add(TLx493D.Mode.MCM);
-                    this.cb_main.Items.Add(TLx493D.Mode.ULowPower);
-                    this.cb_main.Items.Add(TLx493D.Mode.LowPower);
-                    this.cb_main.Items.Add(TLx493D.Mode.Fast);
+                    this.cb_main.Items.Add(TLx493D.Mode.ULTRA_LOW_POWER);
+                    this.cb_main.Items.Add(TLx493D.Mode.LOW_POWER);
+                    this.cb_main.Items.Add(TLx493D.Mode.FAST);
                     // Selecting index 0 fires SelectionChanged, so assigning a sensor immediately
                     // sends MCM to it.
                     this.cb_main.SelectedIndex = 0;
@@ -107,8 +107,8 @@ namespace GUI_TLx493D.Controls
                 {
                     this.cb_main.IsEnabled = true;
                     this.cb_main.Items.Add(TLx493D.Mode.MCM);
-                    this.cb_main.Items.Add(TLx493D.Mode.LowPower);
-                    this.cb_main.Items.Add(TLx493D.Mode.Fast);
+                    this.cb_main.Items.Add(TLx493D.Mode.LOW_POWER);
+                    this.cb_main.Items.Add(TLx493D.Mode.FAST);
                     this.cb_main.SelectedIndex = 0;
                 }
                 else
@@ -126,7 +126,7 @@ namespace GUI_TLx493D.Controls
             {
                 var mode = (TLx493D.Mode)cb_main.SelectedValue;
                 RALVEREL.Sensor.SensorResultType result = _sensor.mode_set(mode);
-                if (result != RALVEREL.Sensor.SensorResultType.SUCCESS)
+                if (result != RALVEREL.Sensor.SensorResultType.OK)
                 {
                     RALVEREL.Misc.Log.error(String.Format("[Sensor {0}] Failed to set mode {1}: {2}", _sensor, mode, result));
                     // The handler is detached while the previous mode is restored, so restoring

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using RALVEREL.Sensor.TLx493D;
+using static RALVEREL.Sensor.TLx493D;
 
 namespace GUI_TLx493D.Controls
 {

@@ -82,6 +82,7 @@ namespace GUI_TLx493D.DataStructs
             double x_mT = 0;
             double y_mT = 0;
             double z_mT = 0;
+            double temp_C = 0;
             // Int16 values are summed in Int64 so the sum cannot overflow. The division truncates
             // toward zero: -5 / 2 gives -2.
             Int64 x_LSB = 0;
@@ -93,6 +94,7 @@ namespace GUI_TLx493D.DataStructs
                 x_mT += curr.x_mT;
                 y_mT += curr.y_mT;
                 z_mT += curr.z_mT;
+                temp_C += curr.temp_C;
                 x_LSB += curr.x_LSB;
                 y_LSB += curr.y_LSB;
                 z_LSB += curr.z_LSB;
@@ -101,6 +103,7 @@ namespace GUI_TLx493D.DataStructs
             frame_outbound.x_mT = (float)(x_mT / size);
             frame_outbound.y_mT = (float)(y_mT / size);
             frame_outbound.z_mT = (float)(z_mT / size);
+            frame_outbound.temp_C = (float)(temp_C / size);
             frame_outbound.x_LSB = (Int16)(x_LSB / size);
             frame_outbound.y_LSB = (Int16)(y_LSB / size);
             frame_outbound.z_LSB = (Int16)(z_LSB / size);

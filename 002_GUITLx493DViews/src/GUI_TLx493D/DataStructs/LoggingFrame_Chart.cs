@@ -1,4 +1,4 @@
-using RALVEREL.Sensor.TLx493D;
+using static RALVEREL.Sensor.TLx493D;
 
 namespace GUI_TLx493D.DataStructs
 {

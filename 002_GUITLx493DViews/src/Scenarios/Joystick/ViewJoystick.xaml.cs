@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using RALVEREL.Misc;
-using RALVEREL.Communication.Endpoints;
-using RALVEREL.Communication.Ports;
 
 using RALVEREL.DataStructs;
 using static RALVEREL.DataStructs.DataframeTLx493D;

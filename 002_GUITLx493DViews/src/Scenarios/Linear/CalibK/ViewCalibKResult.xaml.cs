@@ -162,7 +162,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear.CalibK {
             double y_max = Math.Max(angles.Max(), angles_calib.Max());
 
             // Pausing the updater lets both series and the axes change before a single redraw.
-            chart.UpdaterState = UpdaterState.Stopped;
+            chart.UpdaterState = UpdaterState.Paused;
             series_atan2.Values.Clear();
             series_atan2.Values.AddRange(angles.Select(p => (object)p));
             series_atan2_calib.Values.Clear();

@@ -93,7 +93,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear.CalibK {
 
             // These are reference curves against degrees: B0 as sin, and B1 as cos scaled into 0
             // to 1. At 90 degrees, B0 is 1 and B1 is 0.5.
-            chart.UpdaterState = UpdaterState.Stopped;
+            chart.UpdaterState = UpdaterState.Paused;
             for (int idx = 0; idx < points; idx++) {
                 double angle = -Math.PI + idx * 2 * Math.PI / (points - 1);
                 series_B0.Values.Add(new Point(angle * 180 / Math.PI, Math.Sin(angle)));
