@@ -87,7 +87,7 @@ namespace GUI_TLx493D.Views.Scenarios.Charts
 
         /// <summary>
         /// Empty text gives 0. A lone "-" leaves value unchanged so a negative number can still be
-        /// typed. Dots become commas before parsing with the current culture.
+        /// typed. Commas become dots before parsing culture-invariantly.
         /// </summary>
         private void tbox_handle_TextChanged(TextBox tbox, ref double value)
         {
@@ -101,7 +101,7 @@ namespace GUI_TLx493D.Views.Scenarios.Charts
             else if( tbox_text == "-" )
             {
             }
-            else if (!double.TryParse(tbox_text.Replace('.', ','), out value_tmp))
+            else if (!double.TryParse(tbox_text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value_tmp))
             {
                 // Unparsable text is replaced by the previous value with the caret at the end;
                 // this assignment raises TextChanged again.
