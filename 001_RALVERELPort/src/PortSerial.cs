@@ -51,8 +51,8 @@ namespace RALVEREL.Port
             port_dotnet.WriteTimeout = WRITE_TIMEOUT_MS_DEFAULT;
 
             // With this threshold DataReceived never fires in practice, so data is polled in
-            // read_to_cache.
-            port_dotnet.ReceivedBytesThreshold = Int32.MaxValue;
+            // read_to_cache. Mono has no DataReceived and refuses the setting.
+            try { port_dotnet.ReceivedBytesThreshold = Int32.MaxValue; } catch (NotImplementedException) { }
             port_dotnet.ReadBufferSize = 500;
             port_dotnet.WriteBufferSize = 500;
 
