@@ -24,6 +24,7 @@ namespace GUI_TLx493D
             view_main.FactoryProtocol = () => new ProtocolSerial();
             view_main.FactoryFlasher = () => new FlasherSegger();
             view_main.FactoryViewControls = () => new ViewControls();
+            view_main.FactoryViewContent = ios => new ViewContent(ios);
             view_main.device_name_format = "TLx493D board on {0}";
             view_main.show_devices();
         }

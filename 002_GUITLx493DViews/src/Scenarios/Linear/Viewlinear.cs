@@ -61,7 +61,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 		private WinCalibLinearAtan win_calib_linear_atan;
 
 		#region Calibration
-		private LinearConfig config = new LinearConfig(components: DEFAULT_COMPONENTS, d_right: DEFAULT_D_RIGHT, d_left: DEFAULT_D_LEFT, atan2_at_0: DEFAULT_ATAN2_at_0, atan2_at_d: DEFAULT_ATAN2_at_D, atan2_sampled_at_d: DEFAULT_ATAN2_SAMPLED_AT_D_MM);
+		private LinearConfig config = new LinearConfig(comp: DEFAULT_COMPONENTS, d_right: DEFAULT_D_RIGHT, d_left: DEFAULT_D_LEFT, atan2_at_0: DEFAULT_ATAN2_at_0, atan2_at_d: DEFAULT_ATAN2_at_D, atan2_sampled_at_d: DEFAULT_ATAN2_SAMPLED_AT_D_MM);
 
 		private CalibKData config_k;
 		/// <summary>
@@ -221,11 +221,10 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 					}
 					d_mm_calib_lag += config_lag[i].distance * _result;
 				}
-				// First and Last are taken as the lowest and highest atan2, so the samples must be
-				// sorted ascending by atan2. Outside that span the polynomial extrapolates, and
-				// its value is hidden from the chart and the labels. First() throws on an empty
-				// sample array.
-				calib_lag_in_range = (atan2_raw >= config_lag.First().atan2 && atan2_raw <= config_lag.Last().atan2);
+				// The samples come sorted by distance, so the span is taken from the lowest and
+				// highest atan2. Outside that span the polynomial extrapolates, and its value is
+				// hidden from the chart and the labels. Min() throws on an empty sample array.
+				calib_lag_in_range = (atan2_raw >= config_lag.Min(s => s.atan2) && atan2_raw <= config_lag.Max(s => s.atan2));
             }
             lock (wins_lock)
             {
@@ -715,7 +714,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 		{
             lock (wins_lock)
             {
-				win_calib_linear_atan = new WinCalibLinearAtan(config, is_no_calib: true, B0_name: B0_name, B1_name: B1_name)
+				win_calib_linear_atan = new WinCalibLinearAtan(config, linear: true, B0_name: B0_name, B1_name: B1_name)
 				{
 					Icon = Application.Current.MainWindow.Icon,
 					Width = 660,
@@ -740,7 +739,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 		private void btn_calib_k_sample_Click(object sender, RoutedEventArgs e)
         {
 			lock (wins_lock)
-				win_calib_k = new WinCalibLinearAtan(config, is_no_calib: false, B0_name: B0_name, B1_name: B1_name)
+				win_calib_k = new WinCalibLinearAtan(config, linear: false, B0_name: B0_name, B1_name: B1_name)
 				{
 					Icon = Application.Current.MainWindow.Icon,
 					Width = 650,

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using RALVEREL.Core;
 using RALVEREL.Misc;
 
 namespace GUI_TLx493D.Views.Scenarios.Linear

@@ -134,6 +134,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
             // update checkbox & others
             checkbox_symmetry.IsChecked = Math.Abs(config.d_left - config.d_right) < 0.01;
             update_tbox_max_dist_no_parse();
+            update_gui_from_tbox_maxdist_values();
         }
 
         private void checkbox_symmetry_Click(object sender, RoutedEventArgs e)

@@ -9,8 +9,8 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
     public partial class WinFormulaHint : Window
     {
         /// <summary>
-        /// These properties raise no change notification, so values assigned after the bindings
-        /// have read them are not shown.
+        /// These properties raise no change notification, so the bindings read them only once the
+        /// window is loaded, after the caller has assigned them.
         /// </summary>
         public char B0_name {get;set;}
         public char B1_name { get; set; }
@@ -20,7 +20,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
         {
             InitializeComponent();
 
-            this.DataContext = this;
+            Loaded += (s, e) => this.DataContext = this;
         }
 
         private void btn_close_Click(object sender, RoutedEventArgs e)

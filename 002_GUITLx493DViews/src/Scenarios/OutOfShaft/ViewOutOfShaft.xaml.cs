@@ -1,5 +1,3 @@
-using RALVEREL.Adapter;
-using RALVEREL.States;
 using RALVEREL.Misc;
 using RALVEREL.Sensor;
 using System.Linq;
@@ -12,7 +10,6 @@ using LiveCharts.Wpf;
 using System.Diagnostics;
 using System.Threading;
 using System;
-using RALVEREL.Views.Module;
 using RALVEREL.Views;
 using System.ComponentModel;
 using GUI_TLx493D.Views.Dialogs;
@@ -519,7 +516,7 @@ namespace GUI_TLx493D.Views.Scenarios.OutOfShaft
                     lf.amp_ratio = this.calib_data.B1_amp / this.calib_data.B0_amp;
                     lf.B0_offset = this.calib_data.B0_offset;
                     lf.B1_offset = this.calib_data.B1_offset;
-                    lf.phase_corr = this.calib_data.phase_corr;
+                    lf.phase_corr = this.calib_data.phase_corr * rad2degree;
                 }
                 else
                 {

@@ -1,5 +1,4 @@
 using RALVEREL.Misc;
-using GUI_TLx493D.Views.Scenarios.LinearPL.FieldPressGrad;
 using LiveCharts;
 using LiveCharts.Configurations;
 using LiveCharts.Wpf;
