@@ -96,15 +96,22 @@ namespace RALVEREL.Views
         private void on_disconnect(object sender, EventArgs e)
         {
             view_controls.on_close();
+            view_controls = null;
+            destroy_pipeline(() => Dispatcher.BeginInvoke(new Action(show_devices)));
+        }
+
+        /// <summary>
+        /// destroy joins the data threads, whose handlers wait for this UI thread, so it runs on a
+        /// thread of its own; then_done follows on that thread.
+        /// </summary>
+        private void destroy_pipeline(Action then_done)
+        {
             IOPipeline ios = io_pipeline;
             io_pipeline = null;
-            view_controls = null;
-            // destroy joins the data threads, whose handlers wait for this UI thread, so it runs
-            // on a thread of its own and the device list comes back when it is done.
             Thread thread = new Thread(() =>
             {
-                ios.destroy();
-                Dispatcher.BeginInvoke(new Action(show_devices));
+                ios?.destroy();
+                then_done?.Invoke();
             });
             thread.Name = "Disconnect from Device";
             thread.Start();
@@ -116,7 +123,7 @@ namespace RALVEREL.Views
         public void on_exit()
         {
             view_devices?.Dispose();
-            io_pipeline?.destroy();
+            destroy_pipeline(null);
         }
     }
 }
