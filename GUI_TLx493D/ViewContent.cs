@@ -30,8 +30,20 @@ namespace GUI_TLx493D.Views
         {
             menu.show_view_delegate = show_view;
             container.close_view_delegate = show_menu;
-            filter.output_delegate = frame => scenario_open?.accept_data(frame);
-            ios.DataReady += (sender, e) => { lock (filter) { filter.input((DataframeTLx493D)e.data); } };
+            // The lock covers the filter only: accept_data waits for the UI thread, which may be
+            // waiting for this lock to change the filter. Only this frame thread calls input, so
+            // the averaged frame is not overwritten while the scenario reads it.
+            DataframeTLx493D averaged = null;
+            filter.output_delegate = frame => averaged = frame;
+            ios.DataReady += (sender, e) =>
+            {
+                DataframeTLx493D frame;
+                lock (filter) { averaged = null; filter.input((DataframeTLx493D)e.data); frame = averaged; }
+                if (frame != null)
+                {
+                    scenario_open?.accept_data(frame);
+                }
+            };
             // The scenario open when the device disconnects is closed as well.
             Unloaded += (sender, e) => close_scenario();
             show_menu();

@@ -95,6 +95,11 @@ namespace RALVEREL.Views
 
         private void on_disconnect(object sender, EventArgs e)
         {
+            // A second click while the pipeline is being torn down finds the controls closed.
+            if (view_controls == null)
+            {
+                return;
+            }
             view_controls.on_close();
             view_controls = null;
             destroy_pipeline(() => Dispatcher.BeginInvoke(new Action(show_devices)));
