@@ -79,5 +79,16 @@ namespace RALVEREL.Tests
                 rig.Board.FailWrites = false;
             }
         }
+
+        [Fact]
+        public void ASignalLeftFromAnEarlierCommandDoesNotAnswerTheNext()
+        {
+            using (var rig = new LinkRig(reply_timeout: 100))
+            {
+                rig.Io.PacketEngine.flag_write_failed();   // a write failure reported after its command timed out
+                rig.Board.Replies.Remove(0x3E);
+                Assert.Equal(SensorResultType.REPLY_TIMEOUT, rig.Io.PacketEngine.write(new Packet { Header = 0x3E }));
+            }
+        }
     }
 }

@@ -18,6 +18,9 @@ namespace RALVEREL.Tests
                 VersionSoftware v;
                 Assert.Equal(SensorResultType.OK, rig.Sensor.get_firmware(out v));
                 Assert.Equal("1.2.4660-rc1", v.ToString());
+                rig.Board.Replies.Remove(0x52);
+                Assert.Equal(SensorResultType.REPLY_TIMEOUT, rig.Sensor.get_firmware(out v));
+                Assert.Equal("0.0.0", v.ToString());
             }
         }
 

@@ -105,9 +105,9 @@ namespace RALVEREL.DataStructs
             // blocking again.
             if (_disabled) return false;
 
-            // Raised synchronously on the consumer thread; the flag is cleared after this Peek
-            // completes.
-            if (_data_dropped!=0 && RiseDataDropped)
+            // Raised synchronously on the consumer thread; the flag is taken and cleared in one
+            // step, so a drop after this point is reported by the next Peek.
+            if (Interlocked.Exchange(ref _data_dropped, 0) != 0 && RiseDataDropped)
                 if (DataDropped != null) DataDropped(this, System.EventArgs.Empty);
 
             lock (lock_swap)
@@ -135,8 +135,6 @@ namespace RALVEREL.DataStructs
             }
 
             _head = (_head + 1) % _capacity;
-            if (_data_dropped!=0)
-                Interlocked.Exchange(ref _data_dropped, 0);
 
             return true;
         }

@@ -62,7 +62,7 @@ namespace RALVEREL.DataStructs
             this.value_success = value_success;
         }
 
-        public Result<T> Success(T value_success)
+        public static Result<T> Success(T value_success)
         {
             return new Result<T>(false, null, value_success);
         }

@@ -21,7 +21,7 @@ namespace RALVEREL.DataStructs
         public  byte    minor { get; set; }
         public  ushort  build { get; set; }
         public string   sufix {
-            get { return _sufix; }
+            get { return _sufix ?? ""; }
             set { _sufix = (value == null) ? "" : value;}
         }
 

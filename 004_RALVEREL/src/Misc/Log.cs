@@ -79,6 +79,7 @@ namespace RALVEREL.Misc
             string base_dir = Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData) + @"\Pelrebex Technologies\" + _instance._app_name + @"\logs";
 			Directory.CreateDirectory (base_dir);
 			string log_filename = string.Format ( @"{0}\{1:yyyy_M_d__HH_mm_ss}.log", base_dir, DateTime.Now);
+			_instance.stream?.Close ();
 			_instance.stream = new StreamWriter (log_filename, false, Encoding.UTF8);
 		}
 

@@ -71,6 +71,8 @@ namespace RALVEREL.Sensor
 						if (packet_cmd.Header == 203)
 							Timetrace.Trace("[GUI]pre-queue");
 						write_failed = false;
+						// Clears a signal that came after an earlier attempt had timed out.
+						reply_wait_handle.Reset();
 						thread_rx0.QueueWritePacker(packet_cmd);
 						// Woken either by a matching reply or by flag_write_failed.
 						if (!reply_wait_handle.WaitOne((int)ReplyTimeout))

@@ -160,7 +160,7 @@ namespace RALVEREL.Sensor
 				// Rebuilds a signature from the CLR type name.
 				// "System.Func`2[System.Int32,System.Boolean]" becomes "System.Boolean
 				// be_x(System.Int32)".
-				string type_name = frontend.GetType().GetField(name).FieldType.ToString();
+				string type_name = frontend.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FieldType.ToString();
 				Regex generic_regex = new Regex("^(.+)`");
 				Match generic_match = generic_regex.Match(type_name);
 				string generic_name = generic_match.Success ? generic_match.Groups[1].Value : null;

@@ -16,7 +16,7 @@ namespace RALVEREL.Sensor
 		/// </summary>
 		public override string ToString()
 		{
-			return string.Format("{0} required. Please provide this backend to the ViewMain sensor backend factory.", type) + base.ToString();
+			return string.Format("{0} required. Please provide this backend to the ViewMain sensor backend factory.\n", type) + base.ToString();
 		}
 	}
 }

@@ -118,7 +118,6 @@ namespace RALVEREL.Threads
 			ulong num_read_period = 0; // successfull reads done during one second
             ulong num_dropped_period = 0; // number of successful reads which has no space in the tail
 
-			run = true;
 			watch_period_read.Start();
 
 			while(run)
@@ -162,12 +161,12 @@ namespace RALVEREL.Threads
 				//Once every second do measurements
 				ms = watch_period_read.ElapsedMilliseconds;
 				// Rates are scaled by the real elapsed time. For example, 250 reads over 1250 ms
-				// report 200 per second, and a 20 ms longest read reports 50.
+				// report 200 per second, and a 20 ms longest read reports 50 (one under 1 ms counts as 1 ms).
 				if(ms > 1000)
 				{
 					FrequencyInfoEvent read_info = new FrequencyInfoEvent (Math.Truncate((double)(num_read_period / (ms/1000f))));
 					FrequencyInfoEvent drop_info = new FrequencyInfoEvent (Math.Truncate((double)(num_dropped_period / (ms/1000f))));
-					FrequencyInfoEvent read_long_info = new FrequencyInfoEvent ( 1000.0 / read_duration_max);
+					FrequencyInfoEvent read_long_info = new FrequencyInfoEvent ( 1000.0 / Math.Max(read_duration_max, 1));
 
 					read_duration_max = 0;
 
@@ -225,6 +224,7 @@ namespace RALVEREL.Threads
 
 		public void Start ()
 		{
+			run = true;
 			th.Start ();
 		}
 
