@@ -77,6 +77,13 @@ namespace RALVEREL.Tests
         }
 
         [Fact]
+        public void FlashingWithNoProgrammerForThePortIsAUserError()
+        {
+            using (var rig = new LinkRig(reply_timeout: 100))
+                Assert.True(new FlasherSegger().Flash(rig.Io, new VersionSoftware(1, 2, 0x1234, "rc1")).isError);
+        }
+
+        [Fact]
         public void FlashingCheckNeedsThePlatformBackend()
         {
             var io = new IOPipeline(new FakeLinkBoard(), null, new TLx493D(), new SensorBackend[] { new TLx493DBackend(new TLx493DConfig()) }, new ProtocolSerial());

@@ -107,13 +107,16 @@ namespace RALVEREL.Flasher
             // The registry is read again on every call, so probes plugged in since the last call
             // are included.
             generate_map_port2serial(); // generate serial numbers of the current device connected! 
+            List<String> port_sns;
+            if (!map_port_sn.TryGetValue(p.IDFromManager, out port_sns))
+                return ResultUser.Error("Device programming failed: no programmer found for this port. Please disconnect and reconnect the device.");
 
             String segger_error = null; // keep track of segger specific error message!! 
             for (int i = 0; i < PROG_ATTEMPTS; i++)
             {
                 // do multiple attempts at flashing as USB can fail
                 
-                foreach (String SN in map_port_sn[p.IDFromManager])
+                foreach (String SN in port_sns)
                 {
                     // programming attempts with each serial number
 
@@ -152,6 +155,8 @@ namespace RALVEREL.Flasher
                     {
                         return ResultUser.Error("Failed to start programming process.");
                     }
+                    // Read while the process runs, so a full output pipe cannot block it.
+                    var output_read = myProcess.StandardOutput.ReadToEndAsync();
 
                     // wait to finish
                     if (!myProcess.WaitForExit(PROG_TIMEOUT_MS))
@@ -161,7 +166,7 @@ namespace RALVEREL.Flasher
 
 
                     // look for "failed" in the output...
-                    string output = myProcess.StandardOutput.ReadToEnd();
+                    string output = output_read.Result;
                     // Only the first qualifying failure line across all runs is kept; it is
                     // reported if every attempt fails.
                     if (segger_error == null)
@@ -251,13 +256,14 @@ namespace RALVEREL.Flasher
                 string vid_pid = String.Format("{0}&{1}&MI_00", "VID_1366", "PID_0105");
 
                 var root_key = Registry.LocalMachine.OpenSubKey(root_key_str);
-                if (root_key.GetSubKeyNames().Contains(vid_pid_sn))
+                if (root_key != null && root_key.GetSubKeyNames().Contains(vid_pid_sn))
                 {
                     var sn_key = root_key.OpenSubKey(vid_pid_sn);
                     foreach (var k in sn_key.GetSubKeyNames())
                     {
                         var k_k = sn_key.OpenSubKey(k);
-                        sn_to_dev.Add(new Tuple<string, string>(k_k.GetValue("ParentIdPrefix").ToString(), k));
+                        if (k_k.GetValue("ParentIdPrefix") != null)
+                            sn_to_dev.Add(new Tuple<string, string>(k_k.GetValue("ParentIdPrefix").ToString(), k));
                     }
                 }
                 else

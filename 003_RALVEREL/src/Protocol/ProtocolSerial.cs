@@ -113,10 +113,9 @@ namespace RALVEREL.Protocol
             }
 
 
-            _port.Read(buff_read, 1);
             // Example: header 0x52, size bytes 04 00, payload 01 02 03 04 sum to 0x60, so the
-            // checksum byte must be 0x9F.
-            if (buff_read[0] == (byte)(~checksum))
+            // checksum byte must be 0x9F. A checksum byte that does not arrive counts as wrong.
+            if (_port.Read(buff_read, 1) == 1 && buff_read[0] == (byte)(~checksum))
             {
                 return isReading;
             }
