@@ -180,7 +180,8 @@ namespace RALVEREL.Port
 
                 // Has no effect while closed. open() applies config_timeouts, so values set
                 // earlier are kept.
-                set_timeouts();
+                UInt64 x = set_timeouts();
+                if (x != 0) Log.error("[PortSerialWin32][ReadTimeout Set] Error=" + x);
             }
         }
 
@@ -203,7 +204,8 @@ namespace RALVEREL.Port
                     config_timeouts.WriteTotalTimeoutMultiplier = 1;                  
                 }
 
-                set_timeouts();
+                UInt64 x = set_timeouts();
+                if (x != 0) Log.error("[PortSerialWin32][WriteTimeout Set] Error=" + x);
             }
         }
 
