@@ -305,7 +305,7 @@ namespace GUI_TLx493D.Views
 
                 // This reuses the toggle to stop readout. It runs on the UI thread because the
                 // event arrives from the buffer's side. While stopped, nothing is restarted.
-                this.Dispatcher.Invoke(new Action(() => this.btn_dev_start_Click(this.sensor, null)));
+                this.Dispatcher.Invoke(new Action(() => { if (this.readout_on) this.btn_dev_start_Click(this.sensor, null); }));
             }
         }
 

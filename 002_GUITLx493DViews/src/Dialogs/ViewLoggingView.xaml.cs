@@ -83,7 +83,7 @@ namespace GUI_TLx493D.Views.Dialogs
                         new Axis()
                         {
                             Title = "Sample",
-                            MinValue = 1
+                            MinValue = 0
                         }
                     },
                 AxisY = new AxesCollection()

@@ -327,6 +327,8 @@ namespace GUI_TLx493D.Views.Dialogs.WakeUp {
         }
 
         private void btn_cancel_Click(object sender, RoutedEventArgs e) {
+            // A pending delayed write would turn wake-up on again after the window has closed.
+            timer_update_WU_values.Stop();
             // The window closes only if disabling succeeds; otherwise it stays open showing
             // Failed.
             if (sensor.set_WU_DISABLE() == SensorResultType.OK) {

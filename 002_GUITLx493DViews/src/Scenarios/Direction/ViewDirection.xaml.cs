@@ -533,8 +533,8 @@ namespace GUI_TLx493D.Views.Scenarios.Direction
                 // matching it, so update_GUI has a valid tile before any transition is detected.
                 pos_left_right = _PosLeftRight.Left;
                 pos_top_bot = _PosTopBot.Top;
-                set_calib_state(_CalibState.READY);
                 pos_to_display = 9;
+                set_calib_state(_CalibState.READY);
                 clicked = false;
                 update_GUI();
             }

@@ -200,7 +200,9 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 			double atan2_calib_lag = 0.0;
 			double d_mm_calib_lag = 0.0;
 			bool calib_lag_in_range = false;
-			if (is_calib_lag)
+			// One read of the samples, since a component change sets the field to null.
+			var config_lag = this.config_lag;
+			if (is_calib_lag && config_lag != null)
 			{
 				atan2_calib_lag = atan2_raw;
 				d_mm_calib_lag = 0;
@@ -813,7 +815,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 		/// </summary>
 		private void update_from_checkboxes()
         {
-			if ((cb_show_calib_k.IsChecked == true) || (cb_show_calib_lut.IsChecked == true))
+			if ((is_calib_k && cb_show_calib_k.IsChecked == true) || (is_calib_lag && cb_show_calib_lut.IsChecked == true))
 			{
 				cb_show_no_calib.IsEnabled = true;
 			}

@@ -191,6 +191,8 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
                 return;
             }
             handle_state_exit();
+            // A Sample click that no reading has answered yet is dropped.
+            sampling = false;
             state = State.SWIPE;
             handle_state_enter();
             update_gui();

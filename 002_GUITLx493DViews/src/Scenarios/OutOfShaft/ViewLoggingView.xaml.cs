@@ -60,7 +60,7 @@ namespace GUI_TLx493D.Views.Scenarios.OutOfShaft
                     new Axis()
                     {
                         Title = "Sample",
-                        MinValue = 1
+                        MinValue = 0
                     }
                 },
                 AxisY = new AxesCollection()

@@ -174,10 +174,9 @@ namespace GUI_TLx493D.Views.Scenarios.OutOfShaft
             {
 
                 case State.MODE_UNKNOWN_IDLE:
-                    // Placement is Unknown
-                    this.x_min = this.x_max = 0;
-                    this.y_min = this.y_max = 0;
-                    this.z_min = this.z_max = 0;
+                    // Placement is Unknown; the first detection frame sets every min and max
+                    this.x_min = this.y_min = this.z_min = float.MaxValue;
+                    this.x_max = this.y_max = this.z_max = float.MinValue;
 
                     this.Dispatcher.Invoke(() =>
                     {

@@ -193,7 +193,7 @@ namespace GUI_TLx493D.Views.Scenarios.Linear.CalibK {
             double y_pad = 10d;
             y_min -= y_pad;
             y_max += y_pad;
-            double y_mid = Math.Abs((y_min + y_max) / 2d);
+            double y_mid = Math.Abs((y_max - y_min) / 2d);
 
             axis_y.MinValue = y_min;
             axis_y.MaxValue = y_max;

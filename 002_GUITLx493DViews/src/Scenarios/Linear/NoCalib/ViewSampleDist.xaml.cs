@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -71,8 +72,9 @@ namespace GUI_TLx493D.Views.Scenarios.Linear.NoCalib
                 return;
             }
 
-            // Dots become commas before parsing, so "2.5" is read as "2,5".
-            if (!double.TryParse(text.Replace('.', ','), out double new_value))
+            // Dots become commas before parsing in de-DE, so "2.5" is read as "2,5" whatever the
+            // system culture.
+            if (!double.TryParse(text.Replace('.', ','), NumberStyles.Float, CultureInfo.GetCultureInfo("de-DE"), out double new_value))
             {
                 // Unparsable input reverts to the last accepted value, with the caret at the end.
                 tbox.Text = value.ToString();
