@@ -262,8 +262,9 @@ namespace RALVEREL.Flasher
                     foreach (var k in sn_key.GetSubKeyNames())
                     {
                         var k_k = sn_key.OpenSubKey(k);
-                        if (k_k.GetValue("ParentIdPrefix") != null)
-                            sn_to_dev.Add(new Tuple<string, string>(k_k.GetValue("ParentIdPrefix").ToString(), k));
+                        var prefix = k_k.GetValue("ParentIdPrefix");
+                        if (prefix != null)
+                            sn_to_dev.Add(new Tuple<string, string>(prefix.ToString(), k));
                     }
                 }
                 else
