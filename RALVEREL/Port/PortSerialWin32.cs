@@ -44,7 +44,7 @@ namespace RALVEREL.Port
     {
         ONESTOPBIT = 0,     //1 Stop bit
         ONE5STOPBITS,       //1.5 Stop bits
-        TWESTOPBITS,        //2 Stop bits
+        TWOSTOPBITS,        //2 Stop bits
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ namespace RALVEREL.Port
                         return StopBits.One;
                     case StopBitsWin32.ONE5STOPBITS:
                         return StopBits.OnePointFive;
-                    case StopBitsWin32.TWESTOPBITS:
+                    case StopBitsWin32.TWOSTOPBITS:
                         return StopBits.Two;                
                     default:
                         return StopBits.One;
@@ -267,7 +267,7 @@ namespace RALVEREL.Port
                         config_port.stopbits = (byte)StopBitsWin32.ONE5STOPBITS;
                         break;
                     case StopBits.Two:
-                        config_port.stopbits = (byte)StopBitsWin32.TWESTOPBITS;
+                        config_port.stopbits = (byte)StopBitsWin32.TWOSTOPBITS;
                         break;
                     // Values outside the enum leave the stored setting unchanged.
                     default:
