@@ -312,7 +312,7 @@ namespace RALVEREL.Port
                 else
                 {
                     // 0ms is a valid timeout parameter but -1 is infinite timeout!
-                    if (dotnet_read_timeout != -(1)) {
+                    if (dotnet_read_timeout != -1) {
                         return (uint)dotnet_read_timeout;
                     }
                     else
@@ -348,7 +348,7 @@ namespace RALVEREL.Port
                 else
                 {
                     // 0ms is a valid timeout parameter but -1 is infinite timeout!
-                    if (port_dotnet.WriteTimeout != -(1))
+                    if (port_dotnet.WriteTimeout != SerialPort.InfiniteTimeout)
                     {
                         return (uint)port_dotnet.WriteTimeout;
                     }
@@ -365,7 +365,7 @@ namespace RALVEREL.Port
                 {
                     // 0 becomes -1, SerialPort.InfiniteTimeout, so a write timeout of 0 means
                     // waiting without limit.
-                    port_dotnet.WriteTimeout = ((value == 0) ? (-1) : (int)value);      // Timeouts <= 5ms or 0 create issues
+                    port_dotnet.WriteTimeout = ((value == 0) ? SerialPort.InfiniteTimeout : (int)value);      // Timeouts <= 5ms or 0 create issues
                 }
                 else
                 {
