@@ -64,7 +64,7 @@ namespace RALVEREL.Port
                                 {
                                     if (com_port == com_names[n])
                                     {
-                                        com_names_matching_vid_pid.Add((string)k4.GetValue("PortName"));
+                                        com_names_matching_vid_pid.Add(com_port);
                                     }
                                 }
                             }
