@@ -57,10 +57,9 @@ namespace RALVEREL.Protocol
             if (!_packet_engine.packet_is_reading(b))
             {
                 int? e_header = _packet_engine.reply_expect_header;
-                int h = (int)b;
                 // A non-reading header must equal the expected reply header. When none is expected
                 // (null), every non-reading header is rejected.
-                if (!(e_header == h))
+                if (!(e_header == b))
                 {
                     ErrorBadHeader += 1;
                     return ResultRead.NONE;
@@ -90,7 +89,7 @@ namespace RALVEREL.Protocol
                 checksum += buff_read[1];
             }
 
-            packet.Header = (int)b;
+            packet.Header = b;
 
 
             // The 16-bit size field can reach 65535, so it is checked against the buffer before
