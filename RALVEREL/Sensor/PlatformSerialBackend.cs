@@ -141,7 +141,7 @@ namespace RALVEREL.Sensor
                             // The firmware may or may not be able to support a higher baudrate - so show that action
                             if(be_set_baudrate(default_baud).isOK())
                             {
-                                Log.verb(String.Format(String.Format("[PlatformBackend] Set baudrate -> {0}", default_baud)));
+                                Log.verb(String.Format("[PlatformBackend] Set baudrate -> {0}", default_baud));
                                 ps.BaudRate = default_baud;
                                 // Short pause so the board can switch its UART before the
                                 // confirming handshake.
