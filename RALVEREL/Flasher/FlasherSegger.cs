@@ -243,8 +243,6 @@ namespace RALVEREL.Flasher
         /// </summary>
         bool generate_map_port2serial()
         {
-            HashSet<string> com_ports = new HashSet<string>();
-
             string root_key_str = "SYSTEM\\CurrentControlSet\\Enum\\USB";
             // query maps
             List<Tuple<string, string>> sn_to_dev = new List<Tuple<string, string>>();
