@@ -26,9 +26,9 @@ namespace RALVEREL.DataStructs
 		public void Add(T value)
 		{
 			if(size == data.Length)
-				head = (uint)(head+1) % (uint)data.Length;
+				head = (head+1) % (uint)data.Length;
 			data[tail] = value;
-			tail = (uint)(tail + 1) % (uint)data.Length;
+			tail = (tail + 1) % (uint)data.Length;
 
 			//Increment of operation on a variable is NOT atomic while assigment is atomic. So if only writer thread increases size it should be done now 
 			if(size < data.Length)

@@ -164,8 +164,8 @@ namespace RALVEREL.Threads
 				// report 200 per second, and a 20 ms longest read reports 50 (one under 1 ms counts as 1 ms).
 				if(ms > 1000)
 				{
-					FrequencyInfoEvent read_info = new FrequencyInfoEvent (Math.Truncate((double)(num_read_period / (ms/1000f))));
-					FrequencyInfoEvent drop_info = new FrequencyInfoEvent (Math.Truncate((double)(num_dropped_period / (ms/1000f))));
+					FrequencyInfoEvent read_info = new FrequencyInfoEvent (Math.Truncate(num_read_period / (ms/1000f)));
+					FrequencyInfoEvent drop_info = new FrequencyInfoEvent (Math.Truncate(num_dropped_period / (ms/1000f)));
 					FrequencyInfoEvent read_long_info = new FrequencyInfoEvent ( 1000.0 / Math.Max(read_duration_max, 1));
 
 					read_duration_max = 0;
