@@ -161,7 +161,7 @@ namespace RALVEREL.Sensor
             if (result == SensorResultType.OK)
             {
                 // The reply's first four bytes are read as a ReplyResult in host byte order, and
-                // any nonzero code becomes INVALID_REPLY. BitConverter throws if the payload is
+                // any nonzero code becomes BAD_REPLY. BitConverter throws if the payload is
                 // shorter than four bytes.
                 ReplyResult reply_result = (ReplyResult)BitConverter.ToInt32(packet_reply.PayloadAsByteArray, 0);
                 if (reply_result != ReplyResult.OK)
@@ -204,7 +204,7 @@ namespace RALVEREL.Sensor
 
         /// <summary>
         /// Transport errors pass through unchanged. Only a delivered reply is checked for a nonzero
-        /// status code, which is logged with its name and mapped to INVALID_REPLY.
+        /// status code, which is logged with its name and mapped to BAD_REPLY.
         /// </summary>
         private SensorResultType result_from_reply(string method, SensorResultType result)
         {
@@ -294,7 +294,7 @@ namespace RALVEREL.Sensor
             dataframe.z_mT = BZ * LSB_to_mT_coef;
             // With the TLE coefficients (offset -1210, factor 0.28), a raw 1210 gives 25 °C and
             // 1310 gives 53 °C.
-            dataframe.temp_C = (float)((Temp + LSB_to_C_off) * LSB_to_C_corf + 25.0f);
+            dataframe.temp_C = (Temp + LSB_to_C_off) * LSB_to_C_corf + 25.0f;
 
             raise_data_ready(dataframe);
         }
