@@ -589,7 +589,7 @@ namespace RALVEREL.Sensor
         /// <returns>SensorResultType</returns>
         public SensorResultType low_power_frequency_set(LowPowerFrequency freq)
         {
-            // Gated on the TLE/TLI coefficient group, so TLV gets INVALID_SENSOR without a command
+            // Gated on the TLE/TLI coefficient group, so TLV gets BAD_COMMAND without a command
             // being sent.
             if (!in_GROUP_coef_TLE_A2B6)
             {
