@@ -218,12 +218,12 @@ namespace RALVEREL.Views
             _ios = new IOPipeline(_port, view_main.PortManager, _sensor_frontend, _sensor_backends, view_main.FactoryProtocol());
             view_main.ConfigureIOPipeline?.Invoke(_ios);
 
-            ResultUser result_result_open = _port.Open();
-            if (result_result_open.isError)
+            ResultUser result_open = _port.Open();
+            if (result_open.isError)
             {
                 // Wee failed to open the port.
                 // ios shall not care for that already opened.
-                return result_result_open;
+                return result_open;
             }
 
             _ios.init();  // Shall not fail, due to virtual nature
