@@ -522,11 +522,11 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
             InitializeComponent();
 
             #region SeriesCollections
-            series_b0 = (LineSeries)factory_series(
+            series_b0 = factory_series(
                     title: "?",
                     stroke: System.Windows.Media.Brushes.Blue
                 );
-            series_b1 = (LineSeries)factory_series(
+            series_b1 = factory_series(
                     title: "?",
                     stroke: System.Windows.Media.Brushes.Green
                 );
@@ -540,16 +540,16 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
             BRUSH_BTN_CALIB_UNCALIB = (System.Windows.Media.SolidColorBrush)Resources["brushUncalib"];
             BRUSH_BTN_CALIB_CALIB = (System.Windows.Media.SolidColorBrush)Resources["brushCalib"];
 
-            series_line_no_calib = (LineSeries)factory_series(
+            series_line_no_calib = factory_series(
 				title: null,
 				stroke: System.Windows.Media.Brushes.LightBlue
 				);
             series_line_no_calib.Values = new LiveCharts.ChartValues<Point>();
 
-            series_line_calib_k = (LineSeries)factory_series(
+            series_line_calib_k = factory_series(
 				title: "",
                 stroke: new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(
-                                                                            CHART_POINTS_CAPACITY,
+                                                                            100,
 					                                                        System.Windows.Media.Brushes.OrangeRed.Color.R,
                                                                             System.Windows.Media.Brushes.OrangeRed.Color.G,
                                                                             System.Windows.Media.Brushes.OrangeRed.Color.B)
@@ -557,10 +557,10 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
 				);
             series_line_calib_k.Values = new LiveCharts.ChartValues<Point>();
 
-            series_line_calib_lag = (LineSeries)factory_series(
+            series_line_calib_lag = factory_series(
 				title: "",
 				stroke: new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(
-                                                                            CHART_POINTS_CAPACITY,
+                                                                            100,
 					                                                        System.Windows.Media.Brushes.YellowGreen.Color.R,
                                                                             System.Windows.Media.Brushes.YellowGreen.Color.G,
                                                                             System.Windows.Media.Brushes.YellowGreen.Color.B)
