@@ -1087,7 +1087,7 @@ namespace GUI_TLx493D.Views.Scenarios.OutOfShaft
             sw_fps.Restart();
             // Steps of 1000/60 = 16 ms. i runs 0, 16, ..., 96, so opacity moves in seven steps up
             // to 0.96.
-            for (int i = 0; i < CHART_SAMPLES_COUNT; i += 1000 / VIEW_FPS_CAP)
+            for (int i = 0; i < 100; i += 1000 / VIEW_FPS_CAP)
             {
                 sw_runtime.Restart();
 
