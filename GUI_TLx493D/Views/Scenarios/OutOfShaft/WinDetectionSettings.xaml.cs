@@ -62,7 +62,7 @@ namespace GUI_TLx493D.Views.Scenarios.OutOfShaft
         /// Sets no DialogResult, so ShowDialog returns false, just as when closing by the title
         /// bar. The choice is in PlacementDetection.
         /// </summary>
-        void btn_name_Click(object sender, RoutedEventArgs e)
+        void btn_ok_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
