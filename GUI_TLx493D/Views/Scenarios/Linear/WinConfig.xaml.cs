@@ -128,8 +128,8 @@ namespace GUI_TLx493D.Views.Scenarios.Linear
         private void btn_max_dist_default_Click(object sender, RoutedEventArgs e)
         {
             // reset max_dist
-            config.d_right = 20.0;
-            config.d_left = 20.0;
+            config.d_right = ViewLinear.DEFAULT_D_RIGHT;
+            config.d_left = ViewLinear.DEFAULT_D_LEFT;
 
             // update checkbox & others
             checkbox_symmetry.IsChecked = Math.Abs(config.d_left - config.d_right) < 0.01;
