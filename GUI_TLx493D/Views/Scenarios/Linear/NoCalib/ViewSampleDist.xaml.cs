@@ -26,8 +26,6 @@ namespace GUI_TLx493D.Views.Scenarios.Linear.NoCalib
             view_values.B0_name = B0;
             view_values.B1_name = B1;
             view_chart.B0 = B0;
-            view_chart.B1 = B1;
-            view_chart.B0 = B0;
             tb_b0.Text = "B" + B0;
             view_chart.B1 = B1;
             tb_b1.Text = "B" + B1;
