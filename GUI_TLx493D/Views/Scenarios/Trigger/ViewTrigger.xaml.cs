@@ -54,8 +54,6 @@ namespace GUI_TLx493D.Views.Scenarios.Trigger
 
             gauge_speed.DisableaAnimations = true;
 
-            var legend_inline = new DefaultLegend();
-
             // Binding to itself lets the XAML reach the series collections and the label string
             // properties.
             this.DataContext = this;
