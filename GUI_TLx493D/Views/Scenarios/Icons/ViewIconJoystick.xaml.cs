@@ -46,7 +46,7 @@ namespace GUI_TLx493D.Views.Scenarios.Icons {
                 Thread.Sleep(ADD_POINT_DELAY_MS);
                 // Checked after the pose is shown and before the increment, so the index stays at
                 // 8 and does not leave the array.
-                if (crt_point_index == 8) {
+                if (crt_point_index == NUM_POINTS - 1) {
                     break;
                 }
 
