@@ -189,9 +189,6 @@ namespace GUI_TLx493D.Views.Scenarios.Direction
             
             if (calib_state == _CalibState.READY)
             {
-                double p_value = phi_dgr;
-                double x_value = xr;
-
                 // The factor depends on the position already held, not the new one; this is what
                 // produces the hysteresis.
                 double factor_phi = pos_left_right == _PosLeftRight.Middle ?
@@ -202,18 +199,18 @@ namespace GUI_TLx493D.Views.Scenarios.Direction
 
                 _PosLeftRight cur_lr;
                 // phi below the negative threshold means Right, above the positive one Left.
-                if (p_value - calib_data.phi_offset < calib_data.phi_thold_neg * factor_phi)
+                if (phi_dgr - calib_data.phi_offset < calib_data.phi_thold_neg * factor_phi)
                     cur_lr = _PosLeftRight.Right;
-                else if (p_value - calib_data.phi_offset > calib_data.phi_thold_pos * factor_phi)
+                else if (phi_dgr - calib_data.phi_offset > calib_data.phi_thold_pos * factor_phi)
                     cur_lr = _PosLeftRight.Left;
                 else
                     cur_lr = _PosLeftRight.Middle;
 
                 _PosTopBot cur_tb;
                 // xr below the negative threshold means Top, above the positive one Bottom.
-                if (x_value - calib_data.xr_offset < calib_data.xr_thold_neg * factor_xr)
+                if (xr - calib_data.xr_offset < calib_data.xr_thold_neg * factor_xr)
                     cur_tb = _PosTopBot.Top;
-                else if (x_value - calib_data.xr_offset > calib_data.xr_thold_pos * factor_xr)
+                else if (xr - calib_data.xr_offset > calib_data.xr_thold_pos * factor_xr)
                     cur_tb = _PosTopBot.Bottom;
                 else
                     cur_tb = _PosTopBot.Middle;
