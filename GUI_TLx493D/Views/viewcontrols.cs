@@ -230,7 +230,7 @@ namespace GUI_TLx493D.Views
                         {
                             if (is_win_WU_open)
                             {
-                                win_WU.accept_data((DataframeTLx493D)(object)e.data);
+                                win_WU.accept_data((DataframeTLx493D)e.data);
                             }
                         }
                     })
@@ -289,7 +289,7 @@ namespace GUI_TLx493D.Views
             get { return _IOPipeline;  }
             set {
 
-                _IOPipeline = (IOPipeline)value;
+                _IOPipeline = value;
                 sensor = (Sensor.TLx493D) _IOPipeline.Sensor;
                 port = (Port)_IOPipeline.Port;
             }
