@@ -8,10 +8,10 @@ namespace RALVEREL.Tests
         [Fact]
         public void FirstReadUpdatesThenThrottlesUntilTheIntervalPasses()
         {
-            var rrate = new RefreshRateData(rate_in_hz: 20.0);
+            var rrate = new RefreshRateData(rate_in_hz: 2.0);
             Assert.True(rrate.update);
             Assert.False(rrate.update);
-            System.Threading.Thread.Sleep(60);
+            System.Threading.Thread.Sleep(550);
             Assert.True(rrate.update);
         }
     }
